@@ -331,38 +331,5 @@ namespace BrivoBex
             }
         }
 
-        private async Task RefreshUsage()
-        {
-            // Timer ticks and the navigation button can both call this; a second call while one is
-            // sampling is ignored rather than queued.
-            if(usageBusy)return;
-            usageBusy=true;
-            var generation=usageGeneration;
-            try
-            {
-                if(usageSource==null)usageSource=new UsageSourceFactory().Create();
-                var snapshot=await Task.Run(delegate{return usageSource.Sample();});
-                // StopUsage raises usageGeneration while a sample is in flight but cannot dispose
-                // the source then, since usageBusy is still true; this check disposes it once the
-                // sample returns and drops the stale snapshot.
-                if(generation!=usageGeneration)
-                {
-                    usageSource.Dispose();
-                    usageSource=null;
-                    return;
-                }
-                LastUsage=snapshot;UsageStatus.Text=usageSource.Mode;
-                RenderUsage();
-                // The timer is restarted only after a successful render, so a failed or stale
-                // sample leaves polling stopped.
-                usageTimer.Start();
-            }
-            catch(Exception ex)
-            {
-                StopUsage(); UsageStatus.Text="Contadores indisponíveis"; SetText("UsageHint","Sem leitura de uso por aplicativo: "+ex.Message);
-                StyledText(Usage,"Sem leitura de uso por aplicativo neste Windows: "+ex.Message,"#FFB6A0");
-            }
-            finally{usageBusy=false;}
-        }
     }
 }

@@ -73,68 +73,6 @@ namespace BrivoBex {
             catch { SetText("GameLibraryHint", "Não foi possível salvar a biblioteca. Confira o acesso à pasta do DORRIREX em AppData."); return false; }
         }
 
-        private async Task FindGameLibrary() {
-            var button = Control<Button>("FindGamesButton");
-            button.IsEnabled = false;
-            button.Content = "Buscando…";
-            SetText("GameLibraryHint", "Lendo Steam, Epic Games e buscando jogos instalados em todos os discos. Como a busca manual, os resultados serão conferidos antes de aparecerem.");
-            string error = null;
-            try {
-                var detector = GameDetector.Windows();
-                LibraryDiscovery result;
-                // A first attempt runs without elevation; only if it throws does the elevated
-                // discovery run, and a failure there (including a cancelled prompt) falls through
-                // to the outer catch.
-                try { result = await Task.Run(() => detector.Discover()); }
-                catch { SetText("GameLibraryHint", "Foi preciso liberar a leitura de jogos. Uma solicitação discreta de administrador abrirá apenas para esta busca; nada será alterado."); result = await Task.Run(() => detector.DiscoverElevated()); }
-                int added = gameLibraryStore.Merge(gameLibrary, result.Games), resolved = 0;
-                foreach (var source in result.Sources) resolved += source.ResolvedNames;
-                string sources = "";
-                foreach (var source in result.Sources) sources += "\n" + source.Label + ": " + source.Count + " · resolvidos " + source.ResolvedNames + " · ignorados " + source.Rejected;
-                // The library is saved before rendering and reporting counts; on a failed save
-                // SaveGameLibrary has already set its own hint, so returning keeps that message
-                // visible.
-                if (!SaveGameLibrary()) return;
-                RenderGameLibrary();
-                SetText("GameLibraryHint", "Encontrados " + result.Games.Count + " candidatos; " + added + " novos adicionados agora; " + gameLibrary.Games.Count + " jogos ao todo. O DORRIREX evita escritório, utilitários, SDKs e páginas web." + (resolved > 0 ? " " + resolved + " nome(s) foram resolvidos e reclassificados." : "") + sources);
-            } catch (Exception e) {
-                // The type is compared by name; a Win32Exception here is taken to mean the
-                // elevation prompt was declined, and any other failure shows its own message.
-                error = e.GetType().Name == "Win32Exception" ? "A autorização para leitura foi cancelada; nenhum jogo foi alterado." : e.Message;
-            } finally {
-                button.IsEnabled = true;
-                button.Content = "Buscar jogos no PC";
-            }
-            // The error is shown after finally so the button is re-enabled first and the message
-            // is not overwritten.
-            if (error != null) SetText("GameLibraryHint", "Não foi possível concluir a busca agora: " + error);
-        }
-
-        private async Task TickGameOn() {
-            // Diagnostics are started here as well as from the diagnostics page, because ticks run
-            // from the timer and on window load before that page may ever be opened; both paths
-            // share the same instance.
-            if (diagnostics == null) diagnostics = SystemDiagnostics.Start(null);
-            GameOnEngine engine = null;
-            try {
-                engine = GameOnFactory();
-                // The engine reads and returns a new report from the previous one; the result
-                // replaces gameOnReport only after Tick succeeds, so a failed tick keeps the last
-                // report and RunningIds used by the game cards.
-                var result = await Task.Run(() => engine.Tick(gameLibrary, gameOnReport, diagnostics));
-                gameOnReport = result;
-                SetText("GameOnHint", result.Message);
-                RenderGameLibrary();
-                // LogOnce is used because the two-second timer reports the same detection on every
-                // tick while the game keeps running.
-                if (result.Message != null && result.Message.Contains("Jogo detectado")) LogOnce("Game On", result.Message);
-            } catch (Exception e) {
-                // Only the first line of a multi-line exception message is shown, so the hint
-                // stays on one line; a null message falls back to the exception type name.
-                SetText("GameOnHint", "Não foi possível verificar os jogos agora: " + (e.Message == null ? e.GetType().Name : e.Message.Split(new char[] { '\r', '\n' })[0]));
-            } finally { if (engine != null) engine.ControllerExit(); }
-        }
-
         private void RenderGameLibrary() {
             var list = Control<StackPanel>("GameLibraryList");
             list.Children.Clear();
@@ -217,11 +155,6 @@ namespace BrivoBex {
             LoadGameIcon(game.Copy(), picture, initial);
         }
 
-        private async void LoadGameIcon(LibraryGame game, Image picture, UIElement initial) {
-            // Icon failures are swallowed so the initial letter stays as the badge.
-            try { PaintGameIcon(await Task.Run(() => GameIcons.For(game)), picture, initial); } catch { }
-        }
-
         private static void PaintGameIcon(ImageSource source, Image picture, UIElement initial) {
             // A null icon keeps the initial letter visible and the image collapsed.
             if (source == null) return;
@@ -255,17 +188,6 @@ namespace BrivoBex {
             DiagnosticsFactory = () => new SystemDiagnostics(powerBackend);
             Bind("NavDiag", async () => { ShowPage("Diag"); RenderDiagnosticsNow(); await RunDiagnostics(); });
             Bind("DiagRefreshButton", async () => await RunDiagnostics());
-        }
-
-        private async Task RunDiagnostics() {
-            if (diagnostics == null) diagnostics = DiagnosticsFactory();
-            // The instance is captured in a local before the background read so the worker uses
-            // the same diagnostics object even if the field is reassigned meanwhile.
-            var engine = diagnostics;
-            DiagnosticReport report;
-            try { report = await Task.Run(() => engine.Read()); }
-            catch (Exception e) { SetText("DiagState", "Não foi possível concluir o diagnóstico: " + e.Message); return; }
-            RenderDiagnostics(report);
         }
 
         internal void RenderDiagnosticsNow() {
@@ -345,30 +267,6 @@ namespace BrivoBex {
             Bind("BenchmarkButton", async () => await StartBenchmark());
             Bind("BenchmarkExportButton", () => ExportBenchmark());
             ShowBenchmarkIdle();
-        }
-
-        private async Task StartBenchmark() {
-            // Recording requires an elevated process; without it the method returns before
-            // touching the recorder or the button.
-            if (!Admin.IsElevated()) { SetText("BenchmarkState", "Para capturar a CPU do aplicativo instalado com privilégio de administrador, reabra o DORRIREX Boost como administrador e grave um jogo."); return; }
-            var button = Control<Button>("BenchmarkButton");
-            // The same button starts and stops a recording, so while one is running a click ends
-            // it.
-            if (Recording) { FinishBenchmark("Encerrada pelo cliente."); return; }
-            SetText("BenchmarkState", "Abrindo o jogo pela Steam ou Epic e encontrando o processo real…");
-            GameProcess start;
-            try { start = await Task.Run(() => ProcessTelemetry.ForegroundGame()); }
-            catch (Exception e) { SetText("BenchmarkState", "Grave com o DORRIREX Boost aberto sobre o jogo. Detalhe técnico: " + e.Message); return; }
-            // Previous CPU, GPU and temperature samples are cleared only after the foreground game
-            // has been found, so a failed lookup leaves the last session's data intact.
-            benchmarkRecorder.Start();
-            benchmarkCpu.Clear(); benchmarkGpu.Clear(); benchmarkTemperature.Clear();
-            benchmarkTarget = start;
-            benchmarkStarted = DateTime.Now;
-            benchmarkResult = null;
-            button.Content = "Encerrar gravação";
-            ShowPage("Bench");
-            SetText("BenchmarkState", "Gravando há 0 s. Se a tela mudar para o DORRIREX, volte ao jogo; a sessão continua pelo mesmo processo verificado.");
         }
 
         private void ObserveBenchmark(MonitorReading reading) {

@@ -287,46 +287,6 @@ namespace BrivoBex
             if (!value && closeWhenDone) Window.Close();
         }
 
-        private async Task Scan()
-        {
-            if (busy) return;
-            var scanCancellation = new CancellationTokenSource();
-            // Clearing the report first makes SetBusy disable every category check box and makes
-            // SelectedFiles return nothing, so Clean and Preview stay off until the new scan
-            // finishes.
-            cancellation = scanCancellation; report = null; SetBusy(true);
-            // SetBusy re-enables boxes only when a report exists, so this loop simply makes the
-            // disabled state explicit while the scan is running.
-            foreach (var progressBar in checks.Values) progressBar.IsEnabled = false;
-            SetText("PageTitle", "Analisando arquivos descartáveis");
-            SetText("PageEyebrow", "ANÁLISE LOCAL");
-            SetText("SpaceValue", "Analisando"); SetText("ScanSummary", "Preparando análise");
-            Status("Lendo tamanhos…");
-            try
-            {
-                // The scan runs on a worker thread and only its result comes back;
-                // RenderCategories and the SetText calls must stay after the await because they
-                // touch WPF controls on the dispatcher thread.
-                report = await Task.Run(() => cleaner.Scan(scanCancellation.Token));
-                RenderCategories();
-                SetText("ScanSummary", report.Canceled ? "Análise cancelada" : "Análise concluída");
-                SetText("SpaceValue", Format.Bytes(report.TotalBytes) + " recuperáveis");
-                SetText("PageTitle", "Escolha o que abrir espaço");
-                SetText("PageEyebrow", "LIMPEZA DE CACHES");
-                Status(report.Canceled ? "Análise interrompida." : "Análise concluída.");
-            }
-            catch (OperationCanceledException)
-            {
-                // A thrown cancellation drops the report entirely, while a report with Canceled
-                // set is kept and shown with its partial totals; in both cases SetBusy leaves the
-                // check boxes disabled for it.
-                report = null; SetText("ScanSummary", "Análise cancelada");
-                SetText("SpaceValue", "Análise interrompida"); Status("Análise interrompida.");
-            }
-            catch (Exception error) { Status(CacheCleaner.SafeMessage(error)); }
-            finally { if (ReferenceEquals(cancellation, scanCancellation)) cancellation = null; SetBusy(false); }
-        }
-
         private void RenderCategories()
         {
             var stack = Control<StackPanel>("CategoryList");

@@ -61,27 +61,6 @@ namespace BrivoBex
             // loop, which draws nothing in that case.
             if (!usageRows.Any()) list.Children.Add(new TextBlock { Text = "Aguardando a primeira leitura…", Foreground = Brush("#AA9BCA") });
         }
-        private async Task CloseUsageApplication(UsageProcess item)
-        {
-            // The confirmation is asked only when IsModernRuntime is false; otherwise the close
-            // request is sent directly.
-            if (!ProcessClosure.IsModernRuntime)
-            {
-                MessageBoxResult response = MessageBox.Show(
-                    "Feche este aplicativo? Documentos ou dados ainda não salvos podem ser perdidos.",
-                    "Fechar aplicativo",
-                    MessageBoxButton.YesNo,
-                    MessageBoxImage.Question,
-                    MessageBoxResult.No);
-                if (response != MessageBoxResult.Yes) return;
-            }
-            SetText("UsageState", "Solicitando fechamento normal do aplicativo…");
-            // The close request runs on a pool thread so the UI stays responsive while it waits. A
-            // refresh is then started without awaiting it so the list shows the result.
-            CloseRequest request = await Task.Run(() => ProcessClosure.RequestNormalClose(item.Id));
-            SetText("UsageState", request.Message);
-            _ = RefreshUsage();
-        }
         private void InitializeUpdates()
         {
             Bind("CheckUpdateButton", async () => await CheckUpdate());
@@ -123,33 +102,6 @@ namespace BrivoBex
             try { address = UpdateAddress(); } catch { }
             Control<CheckBox>("AutoUpdatesOption").IsEnabled = address != null;
             if (address == null) SetText("UpdateState", "Edição de teste: o canal de atualizações ainda não foi publicado. Você poderá instalar a próxima versão por cima desta.");
-        }
-        private async Task CheckUpdate()
-        {
-            Uri address = null;
-            try { address = UpdateAddress(); } catch { }
-            try
-            {
-                Control<Button>("CheckUpdateButton").IsEnabled = false;
-                SetText("UpdateState", "Consultando atualizações…");
-                // The address may be null here; CheckAsync is called with it anyway. Any
-                // exception, including cancellation when the window closes, is swallowed, so a
-                // failed check only leaves the last status text.
-                AppRelease release = await DORRIREXUpdate.CheckAsync(address, updateCancellation.Token);
-                // The window may have closed while the check was waiting; in that case no controls
-                // are touched.
-                if (optionsClosed) return;
-                availableRelease = release;
-                // The release is stored even when it is not newer. The download button is shown
-                // only when the version is strictly greater than the running one.
-                bool available = release.Version > DORRIREXUpdate.CurrentVersion;
-                Control<Button>("DownloadUpdateButton").Visibility = available ? Visibility.Visible : Visibility.Collapsed;
-                SetText("UpdateState", available
-                    ? "Nova versão " + release.Version + " disponível. Baixar e instalar manterá sua biblioteca e preferências."
-                    : "Você já está usando a versão mais recente do DORRIREX.");
-            }
-            catch { }
-            finally { if (!optionsClosed) Control<Button>("CheckUpdateButton").IsEnabled = true; }
         }
         internal bool IsLightTheme { get; private set; }
         private void ApplyTheme()

@@ -198,19 +198,6 @@ namespace BrivoBex
             }
         }
 
-        private async Task StopGames()
-        {
-            if (gamesCancellation != null)
-            {
-                // Disabled until the loop ends; GameButtons(false) in RunGames' finally re-enables
-                // it. This stops a double click from cancelling twice or starting while the old
-                // run is still stopping.
-                this.Control<Button>("PauseGamesButton").IsEnabled = false;
-                gamesCancellation.Cancel();
-                await gamesTask;
-            }
-        }
-
         private void GameButtons(bool running)
         {
             this.Control<Button>("PauseGamesButton").Content = running ? "Pausar" : "Retomar";
@@ -481,32 +468,6 @@ namespace BrivoBex
         private void StopFans()
         {
             if (fansCancellation != null) fansCancellation.Cancel();
-        }
-
-        private async Task RunFans(CancellationToken token)
-        {
-            var monitor = new GameMonitor();
-            try
-            {
-                while (!token.IsCancellationRequested)
-                {
-                    var gpu = await monitor.Hardware.ReadAsync();
-                    if (token.IsCancellationRequested) break;
-                    RunOnUi(() => ShowFans(gpu));
-                    await Task.Delay(TimeSpan.FromSeconds(1), token);
-                }
-            }
-            catch (OperationCanceledException) { }
-            catch (Exception failure)
-            {
-                if (!token.IsCancellationRequested)
-                    RunOnUi(() =>
-                    {
-                        SetText("FanState", "Não foi possível ler os sensores desta vez.");
-                        Help(this.Control<Button>("FanRetryButton"), failure.Message);
-                    });
-            }
-            finally { monitor.Close(); }
         }
 
         private void ShowFans(GpuReading gpu)
