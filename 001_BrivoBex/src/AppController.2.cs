@@ -307,12 +307,10 @@ namespace BrivoBex
 
         private void InitializeUsage()
         {
-            Bind("NavUsage", async delegate{ContentTabs.SelectedItem=GameUsage;SetText("Status","Uso por aplicativo ativo");if(usageSource==null)usageSource=new UsageSourceFactory().Create();await RefreshUsage();});
+            Control<Button>("NavUsage").Click+=OpenUsage;
             Bind("UsageCpuSort", delegate{usageByRam=false;RenderUsage();});
             Bind("UsageRamSort", delegate{usageByRam=true;RenderUsage();});
-            // Each tick checks the selected tab, so leaving the usage tab stops polling and
-            // releases the source on the next tick.
-            usageTimer.Tick += async delegate{if(ContentTabs.SelectedItem==GameUsage)await RefreshUsage();else StopUsage();};
+            usageTimer.Tick += UsageTick;
             Window.Closed += delegate{StopUsage();};
         }
 

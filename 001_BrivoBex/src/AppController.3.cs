@@ -26,9 +26,9 @@ namespace BrivoBex {
                 };
                 return dialog.ShowDialog(Window) == true ? dialog.FileName : null;
             };
-            Bind("NavGameOn", async () => { ShowPage("GameOn"); RenderGameLibrary(); await TickGameOn(); });
+            Bind("NavGameOn", async () => { Navigate("GameOn"); RenderGameLibrary(); await TickGameOn(); });
             Bind("FindGamesButton", async () => await FindGameLibrary());
-            Bind("AddGameButton", () => { var path = PickGameFile(); if (!string.IsNullOrEmpty(path)) AddGameExecutable(path); });
+            Bind("AddGameButton", AddManualGame);
             Bind("RetryGameOnButton", async () => {
                 SetText("GameOnHint", "Tentando novamente com privilégio mínimo…");
                 await TickGameOn();
@@ -47,14 +47,14 @@ namespace BrivoBex {
                 SyncGameOn();
                 await TickGameOn();
             };
-            Control<CheckBox>("GameOnEnabled").Checked += autoChanged;
-            Control<CheckBox>("GameOnEnabled").Unchecked += autoChanged;
+            Control<CheckBox>("GameOnEnabled").Checked += (_, __) => ToggleGameOn();
+            Control<CheckBox>("GameOnEnabled").Unchecked += (_, __) => ToggleGameOn();
             SyncGameOn();
             RenderGameLibrary();
             SetText("GameLibraryHint", gameLibraryStore.Note ?? "Busque jogos da Steam e Epic ou adicione o .exe de outro jogo. Abra seus jogos normalmente pela loja ou atalho.");
             gameOnTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromSeconds(2) };
-            gameOnTimer.Tick += async (_, __) => await TickGameOn();
-            Window.Loaded += async (_, __) => await TickGameOn();
+            gameOnTimer.Tick += (_, __) => GameOnTimerTick();
+            Window.Loaded += (_, __) => StartGameOn();
             Window.Closed += (_, __) => gameOnTimer.Stop();
         }
 
@@ -120,7 +120,7 @@ namespace BrivoBex {
                     actions.Children.Add(play);
                 }
                 var detail = new Button { Content = "Detalhes", FontSize = 11, Padding = new Thickness(10,7,10,7), Margin = new Thickness(0,0,6,0) };
-                detail.Click += (_, __) => ShowGameInfo(game);
+                detail.Click += (_, __) => OpenGameDetail(game);
                 actions.Children.Add(detail);
                 var favorite = new Button { Content = game.Favorite ? "★" : "☆", ToolTip = game.Favorite ? "Remover favorito" : "Favoritar jogo", FontSize = 16, Padding = new Thickness(8,3,8,3), Margin = new Thickness(0,0,6,0) };
                 favorite.Click += (_, __) => { game.Favorite = !game.Favorite; SaveGameLibrary(); RenderGameLibrary(); };
@@ -186,7 +186,7 @@ namespace BrivoBex {
 
         private void InitializeDiagnostics(IPowerBackend powerBackend) {
             DiagnosticsFactory = () => new SystemDiagnostics(powerBackend);
-            Bind("NavDiag", async () => { ShowPage("Diag"); RenderDiagnosticsNow(); await RunDiagnostics(); });
+            Bind("NavDiag", async () => { Navigate("Diag"); RenderDiagnosticsNow(); await RunDiagnostics(); });
             Bind("DiagRefreshButton", async () => await RunDiagnostics());
         }
 
@@ -264,7 +264,7 @@ namespace BrivoBex {
                 };
                 return dialog.ShowDialog(Window) == true ? dialog.FileName : null;
             };
-            Bind("BenchmarkButton", async () => await StartBenchmark());
+            Bind("BenchmarkButton", ToggleBenchmark);
             Bind("BenchmarkExportButton", () => ExportBenchmark());
             ShowBenchmarkIdle();
         }

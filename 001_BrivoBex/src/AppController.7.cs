@@ -134,7 +134,7 @@ namespace BrivoBex
             {
                 // The scan runs off the UI thread and is turned into a list there, so the
                 // enumeration never blocks the window.
-                var found = await Task.Run(() => new List<LibraryGame>(LibraryScanner.Discover()));
+                var found = await Task.Run(() => new List<LibraryGame>(DiscoverGames()));
                 if (optionsClosed) return;
                 gameLibrary.Merge(found);
                 // The hint is updated only when the save succeeded; the list is rendered in either

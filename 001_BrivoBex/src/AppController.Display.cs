@@ -88,9 +88,9 @@ namespace BrivoBex
             Control<CheckBox>("AutoUpdatesOption").Checked += save;
             Control<CheckBox>("AutoUpdatesOption").Unchecked += save;
             SyncUpdates();
-            // A check runs on every Loaded event no matter what CheckUpdates is set to. Closing
-            // the window cancels a check that is still running.
-            Window.Loaded += async (_, __) => await CheckUpdate();
+            // The automatic check on Loaded obeys CheckUpdates. Closing the window cancels a check
+            // that is still running.
+            Window.Loaded += (_, __) => CheckUpdateOnce();
             Window.Closed += delegate { updateCancellation.Cancel(); };
         }
         private void SyncUpdates()
@@ -528,6 +528,7 @@ namespace BrivoBex
         }
         private async void BeginOverlayMonitoring()
         {
+            await StartGames();
         }
         private void CloseOverlay()
         {

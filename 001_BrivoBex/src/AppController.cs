@@ -52,10 +52,10 @@ namespace BrivoBex
         private void InitializeGames()
         {
             CaptureFactory = DefaultCapture;
-            Bind("NavGames", async () => await StartGames());
+            Bind("NavGames", async () => { Navigate("Games"); await StartGames(); });
             Bind("PauseGamesButton", async () =>
             {
-                if (gamesCancellation != null) await StopGames();
+                if (gamesCancellation != null) { gamesPaused = true; await StopGames(); }
                 else { gamesPaused = false; await StartGames(); }
             });
             this.Control<Canvas>("GameChart").SizeChanged += (sender, args) => DrawGameChart();
@@ -78,7 +78,7 @@ namespace BrivoBex
                 // window closes.
                 if (captureHost != null) { captureHost.Dispose(); captureHost = null; }
             };
-            Window.Closing += GamesClosing;
+            Window.Closing += WindowClosing;
         }
 
         private Task StartGames()
@@ -447,7 +447,7 @@ namespace BrivoBex
 
         private void InitializeFans()
         {
-            Bind("NavFans", async () => await StartFans());
+            Control<Button>("NavFans").Click += OpenFans;
             this.Control<Canvas>("FanChart").SizeChanged += (sender, args) => DrawFanChart();
             Window.Closed += (sender, args) => StopFans();
             RenderFanCards(new List<FanReading>());
