@@ -115,10 +115,10 @@ namespace BrivoBex
                     string.Concat(capture.Diagnostics,
                         Environment.NewLine, "Auxiliar elevado: ", syncProbe());
             }
-            var monitor = new GameMonitor();
+            var monitor = new GameMonitor(TargetSource, VerifyTarget, benchmarkRecorder);
             monitor.Capture = capture;
             // nunca propaga a execução para o app em jogo: roda em segundo plano
-            monitor.Hardware = new HardwareSensors(runContinuations: false);
+            monitor.Hardware = new HardwareSensors(runContinuations: false, HardwareFactory);
 
             // Called for each GPU sample. It only forwards fan readings to the elevated helper
             // when capture exists and the helper implements ISensorPipeline. When the app itself

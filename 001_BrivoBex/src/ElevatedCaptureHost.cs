@@ -11,7 +11,7 @@ namespace BrivoBex
     /// Hosts the elevated helper that runs the frame capture, connected through two named pipes.
     /// Line protocol: D<frame line>, E<message>, X<exitCode>, P (stop), S<processId>.
     /// </summary>
-    internal sealed class ElevatedCaptureHost : IDisposable
+    internal class ElevatedCaptureHost : IDisposable
     {
         /// <summary>
         /// Bounds each pipe wait in Await; it is checked every 150 ms, so a stalled helper is
@@ -47,6 +47,7 @@ namespace BrivoBex
         private int failures;
         public string Fault { get; private set; }
         public bool PermissionDenied { get; private set; }
+        public Func<System.Collections.Generic.IEnumerable<FanReading>, System.Threading.Tasks.Task> OnGpuSample { get; set; }
         /// <summary>
         /// A single successful connection resets failures to zero, so only consecutive failures
         /// count toward giving up.
