@@ -103,7 +103,7 @@ sealed class WindowsUsageSource : IUsageSource {
    // Processes that exit or deny access while being read are skipped instead of failing the whole
    // list.
    try { using (Process p = Process.GetProcessById(id)) { long started; string path; if (!ProcessList.Identify(id, out started, out path)) continue; rows.Add(new UsageProcess { Id = id, Started = started, Name = Path.GetFileNameWithoutExtension(path), Path = path, CpuTime = p.TotalProcessorTime.TotalSeconds, Memory = p.WorkingSet64, CanClose = Closable(p, path) }); } }
-   catch (InvalidOperationException) { continue; } catch (System.ComponentModel.Win32Exception) { continue; } catch (NotSupportedException) { continue; }
+   catch (ArgumentException) { continue; } catch (InvalidOperationException) { continue; } catch (System.ComponentModel.Win32Exception) { continue; } catch (NotSupportedException) { continue; }
   }
   return calculator.Sample(rows, clock.Elapsed.TotalSeconds, Environment.ProcessorCount);
  }
