@@ -81,6 +81,9 @@ namespace BrivoBex
                 started.ErrorDataReceived += (sender, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) Send('E', e.Data); };
                 started.Exited += delegate
                 {
+                    // A run that StopCapture took away was stopped on purpose: its exit must not
+                    // end the capture that replaced it.
+                    lock (gate) if (capture != started) return;
                     int code;
                     try { code = started.ExitCode; } catch { code = -1; }
                     Send('X', code.ToString(CultureInfo.InvariantCulture));
