@@ -270,7 +270,7 @@ namespace BrivoBex {
         }
 
         private void ObserveBenchmark(MonitorReading reading) {
-            if (!Recording) return;
+            if (!Recording && !benchmarkRecorder.Truncated) return;
             // If no process was known at start, the first reading with a target adopts it; after
             // that, a different foreground target ends the session.
             if (benchmarkTarget == null && reading.Target != null) { benchmarkTarget = reading.Target; }

@@ -70,6 +70,8 @@ namespace BrivoBex
         private bool truncated;
 
         public bool Recording { get; private set; }
+        // Set when the limit ended the recording, until Stop closes the session.
+        public bool Truncated { get { lock (gate) return truncated; } }
         public int Count { get { lock (gate) return intervals.Count; } }
 
         public void Start()
@@ -79,7 +81,13 @@ namespace BrivoBex
 
         public FrameStats Stop()
         {
-            lock (gate) { Recording = false; return new FrameStats(intervals, truncated); }
+            lock (gate)
+            {
+                Recording = false;
+                var stats = new FrameStats(intervals, truncated);
+                truncated = false;
+                return stats;
+            }
         }
 
         public List<double> Intervals()
