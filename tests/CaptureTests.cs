@@ -68,7 +68,7 @@ namespace BrivoBex.Tests
         [Fact]
         public void HelperRelaysFramesOfTheTargetStopsOnDisposeAndRelaysItsExit()
         {
-            Process game = Process.Start("sleep", "30"), next = null;
+            Process game = Process.Start("sleep", "30"), next = null, last = null;
             // The launcher stands in for the elevated (runas) start of AppController.DefaultCapture's host.
             var host = new ElevatedCaptureHost(Path.Combine(Tools, "DORRIREXFps.exe"),
                 (path, arguments) => Process.Start(new ProcessStartInfo("mono", "\"" + path + "\" " + arguments) { UseShellExecute = false }));
@@ -76,6 +76,7 @@ namespace BrivoBex.Tests
             {
                 var recorder = new FrameRecorder();
                 recorder.Start();
+                // As in RunGames, one capture serves every target: AutomaticFrames disposes it and starts it again.
                 var capture = new ElevatedFrameCapture(host) { Recorder = recorder };
                 capture.Start(game.Id);
                 FpsReading reading = Poll(capture, r => r.Fps.HasValue && r.Stats.Frames >= 10);
@@ -86,34 +87,39 @@ namespace BrivoBex.Tests
                 Assert.True(recorder.Count > 0);
                 Assert.True(PresentMonRunning(game.Id));
 
-                // A change of target: AutomaticFrames disposes the capture and starts the next one at once on
-                // the same helper; the end of the stopped run must not end the new one.
+                // A change of target: the capture is disposed and started at once on the next target on the
+                // same helper; the end of the stopped run must not end the new one.
                 next = Process.Start("sleep", "30");
-                var again = new ElevatedFrameCapture(host);
                 capture.Dispose();
-                again.Start(next.Id);
                 Assert.False(capture.Read().Fps.HasValue);
+                capture.Start(next.Id);
                 Assert.True(Wait(() => !PresentMonRunning(game.Id)), "PresentMon kept running");
-                Poll(again, r => r.Fps.HasValue && r.Stats.Frames >= 20 || r.Finished);
-                Assert.False(again.Read().Finished, again.Diagnostics);
+                Poll(capture, r => r.Fps.HasValue && r.Stats.Frames >= 20 || r.Finished);
+                Assert.False(capture.Read().Finished, capture.Diagnostics);
 
-                // Disposing alone stops the run; the helper then serves the next capture and relays its end.
-                again.Dispose();
+                // Disposing alone stops the run; the helper then serves the next start and relays its end.
+                capture.Dispose();
                 Assert.True(Wait(() => !PresentMonRunning(next.Id)), "PresentMon kept running");
-                again = new ElevatedFrameCapture(host);
-                again.Start(next.Id);
-                Poll(again, r => r.Fps.HasValue);
+                capture.Start(next.Id);
+                Poll(capture, r => r.Fps.HasValue);
                 End(next);
-                reading = Poll(again, r => r.Finished);
+                reading = Poll(capture, r => r.Finished);
                 Assert.False(reading.RequiresPermission);
                 Assert.Null(reading.Fps);
-                again.Dispose();
+
+                // After its target ended, the same capture gives FPS for the next one.
+                capture.Dispose();
+                last = Process.Start("sleep", "30");
+                capture.Start(last.Id);
+                Poll(capture, r => r.Fps.HasValue);
+                capture.Dispose();
             }
             finally
             {
                 host.Dispose();
                 End(game);
                 if (next != null) End(next);
+                if (last != null) End(last);
             }
         }
 

@@ -62,6 +62,13 @@ namespace BrivoBex
 
             // A new accumulator per Start means readings never mix frames from an earlier target.
             accumulator = new FrameAccumulator(processId) { Recorder = recorder };
+            // The same capture is started again for each target, so the end of the run before is cleared.
+            lock (gate)
+            {
+                complaints.Clear();
+                accessDenied = finished = false;
+                exitCode = frames = 0;
+            }
             handler = Receive;
             // If the host throws, handler is cleared so Start can be called again and Read reports
             // no capture.
