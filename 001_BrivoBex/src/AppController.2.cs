@@ -252,7 +252,7 @@ namespace BrivoBex
             updatingOptions=true; SyncExtraOptions(); updatingOptions=false; SyncStartup();
             // Starting in the tray hides the window only if a tray icon exists, so the window is
             // never hidden with no way back.
-            Window.Loaded += delegate{if(renderingUi)return;if(preferences.Alerts && !gamesPaused)BeginOverlayMonitoring(); if(StartInTray){preferences.Tray=true;ApplyTray();if(trayIcon != null){Window.WindowState=WindowState.Minimized;Window.Hide();}}};
+            Window.Loaded += delegate{if(renderingUi)return;if(preferences.Alerts && !gamesPaused)BeginOverlayMonitoring(); if(StartInTray){preferences.Tray=true;ApplyTray();SyncOptions();if(trayIcon != null){Window.WindowState=WindowState.Minimized;Window.Hide();}}};
             Window.Closed += delegate{if(alertDisplay!=null){alertDisplay.Dispose();alertDisplay=null;}};
         }
 

@@ -66,6 +66,7 @@ namespace BrivoBex {
             Control<CheckBox>("GameOnEnabled").IsChecked = gameLibrary.Enabled;
             syncingGameOn = false;
             Control<TextBlock>("GameOnPowerHint").Visibility = GameOnControlsPower ? Visibility.Visible : Visibility.Collapsed;
+            SyncTrayMenu();
         }
 
         private bool SaveGameLibrary() {

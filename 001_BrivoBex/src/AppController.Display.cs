@@ -368,6 +368,7 @@ namespace BrivoBex
                 }
             }
             finally { updatingOptions = false; }
+            SyncTrayMenu();
         }
         private void ChangeTheme(string theme)
         {

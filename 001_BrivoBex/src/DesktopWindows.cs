@@ -16,12 +16,12 @@ namespace BrivoBex
         [DllImport("user32.dll")] static extern int SetWindowLong(IntPtr window, int index, int value);
         [DllImport("user32.dll")] public static extern bool SetWindowPos(IntPtr window, IntPtr after, int x, int y, int width, int height, uint flags);
 
-        // The work area of the monitor holding the window; 2 is MONITOR_DEFAULTTONEAREST.
+        // The whole area of the monitor holding the window, taskbar included; 2 is MONITOR_DEFAULTTONEAREST.
         public static bool Screen(IntPtr window, out Rect area)
         {
             var info = new MonitorInfo { Size = Marshal.SizeOf(typeof(MonitorInfo)) };
             var found = GetMonitorInfo(MonitorFromWindow(window, 2), ref info);
-            area = info.Work;
+            area = info.Monitor;
             return found;
         }
         public static void MakeOverlay(IntPtr window)
