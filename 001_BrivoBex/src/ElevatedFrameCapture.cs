@@ -105,8 +105,12 @@ namespace BrivoBex
             // from the same moment.
             lock (gate) { ended = finished; denied = accessDenied; code = exitCode; }
             if (ended) return PresentMonCapture.Ended(code, denied);
+            return Live(accumulator, clock.Elapsed.TotalSeconds);
+        }
 
-            double now = clock.Elapsed.TotalSeconds;
+        /// <summary>The reading of a capture still running, from its frames up to now.</summary>
+        internal static FpsReading Live(FrameAccumulator accumulator, double now)
+        {
             double? fps = accumulator.Read(now);
             return new FpsReading
             {

@@ -127,16 +127,7 @@ namespace BrivoBex
             int code;
             lock (gate) { ended = finished; denied = accessDenied; code = exitCode; }
             if (ended) return Ended(code, denied);
-
-            double now = clock.Elapsed.TotalSeconds;
-            double? fps = accumulator.Read(now);
-            return new FpsReading
-            {
-                Fps = fps,
-                Stats = accumulator.Stats(now),
-                Note = fps.HasValue ? "FPS apresentados pelo aplicativo · média móvel de 2 s · lows sobre os últimos 60 s"
-                    : "Aguardando quadros do jogo. Abra uma partida; jogos minimizados podem parar de apresentar quadros."
-            };
+            return ElevatedFrameCapture.Live(accumulator, clock.Elapsed.TotalSeconds);
         }
 
         public void Dispose()
