@@ -37,13 +37,16 @@ namespace BrivoBex {
                 // Ignores changes made by SyncGameOn, which would otherwise re-enter this handler
                 // and trigger a second tick.
                 if (syncingGameOn) return;
+                gameLibrary.Enabled = Control<CheckBox>("GameOnEnabled").IsChecked == true;
                 if (!gameLibrary.Enabled) {
-                    // When automatic mode is turned off, Enabled takes the result of StopGameOn,
-                    // so if stopping does not succeed the library stays enabled and the checkbox
-                    // is switched back by SyncGameOn below.
-                    gameLibrary.Enabled = await StopGameOn();
-                    SaveGameLibrary();
+                    // When automatic mode is turned off, the library stays enabled only if StopGameOn
+                    // does not succeed, and the checkbox is then switched back by SyncGameOn below.
+                    // This stop does not close the app, so monitoring goes on afterwards.
+                    gameLibrary.Enabled = !await StopGameOn();
+                    gameOnStopping = gameOnStopped = false;
+                    gameOnTimer.Start();
                 }
+                SaveGameLibrary();
                 SyncGameOn();
                 await TickGameOn();
             };

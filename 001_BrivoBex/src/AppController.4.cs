@@ -68,7 +68,7 @@ namespace BrivoBex {
         // handlers run as for a click in the window, and the check mark is then re-read from the
         // updated state.
         trayOverlayItem = new System.Windows.Forms.MenuItem("Contador de FPS", delegate { Control<System.Windows.Controls.CheckBox>("OverlayOption").IsChecked = !preferences.Overlay; SyncTrayMenu(); });
-        trayGameOnItem = new System.Windows.Forms.MenuItem("Game On", delegate { Control<System.Windows.Controls.CheckBox>("GameOnEnabled").IsChecked = !gameLibrary.Enabled; SyncTrayMenu(); });
+        trayGameOnItem = new System.Windows.Forms.MenuItem("Game On", delegate { Control<System.Windows.Controls.CheckBox>("GameOnEnabled").IsChecked = !(gameLibrary != null && gameLibrary.Enabled); SyncTrayMenu(); });
         System.Windows.Forms.MenuItem close = new System.Windows.Forms.MenuItem("Sair", delegate {
           // This flag is set before Close, so the close path can tell a real exit apart from a
           // close that only hides the window to the tray.

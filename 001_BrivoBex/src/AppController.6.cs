@@ -24,17 +24,17 @@ namespace BrivoBex
         async void WindowClosing(object sender, CancelEventArgs e)
         {
             // Let the close proceed when another operation is busy, something else already
-            // cancelled it, or game capture is stopped and StopGameOn is not needed.
-            if (busy || e.Cancel || gamesCancellation == null && gameOnStopped) return;
+            // cancelled it, or an earlier pass already stopped game capture and Game On.
+            if (busy || e.Cancel || gameOnStopped) return;
             e.Cancel = true;
             // A second close request while shutdown is in progress stays cancelled and starts no
             // second stop sequence.
             if (gamesClosing) return;
             gamesClosing = true;
             await StopGames();
-            // Closing again re-enters this handler, which now returns early because
-            // gamesCancellation is null and gameOnStopped is set; if StopGameOn fails, the flag is
-            // reset so the user can try again.
+            // Closing again re-enters this handler, which now returns early because gameOnStopped
+            // is set, even when the capture task outlived StopGames' wait; if StopGameOn fails,
+            // the flag is reset so the user can try again.
             if (await StopGameOn()) Window.Close();
             else gamesClosing = false;
         }

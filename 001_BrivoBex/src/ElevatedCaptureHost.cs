@@ -169,8 +169,10 @@ namespace BrivoBex
                     ? "A captura foi encerrada junto com o aplicativo."
                     : "O componente de FPS não respondeu a tempo. CPU, GPU e temperatura continuam disponíveis.");
             }
-            // Reached only when both pipes are connected, which clears earlier failures.
+            // Reached only when both pipes are connected, which clears earlier failures and the
+            // fault of the channel before.
             failures = 0;
+            Fault = null;
 
             this.commands = new StreamWriter(commands, new UTF8Encoding(false)) { AutoFlush = true };
             pump = new Thread(Pump) { IsBackground = true, Name = "DORRIREXFps" };
