@@ -48,7 +48,7 @@ namespace BrivoBex
         private readonly GameAlertRules alertRules = new GameAlertRules();
         internal Func<GameProcess, bool> AlertForeground = p => p != null
             && p.WindowHandle != IntPtr.Zero
-            && (IntPtr)p.WindowHandle == GetForegroundWindow();
+            && p.WindowHandle == GetForegroundWindow();
         internal Func<IUsageSource> UsageFactory = () => new WindowsUsageSource();
         private readonly DispatcherTimer usageTimer = new DispatcherTimer(DispatcherPriority.Background)
         { Interval = TimeSpan.FromSeconds(2) };

@@ -106,14 +106,12 @@ namespace BrivoBex
             var capture = CaptureFactory == null ? null : CaptureFactory();
             if (capture != null)
             {
-                // syncState is captured by the probe closure and is never reassigned in the code
-                // shown, so the "Auxiliar elevado" line reports whatever value the closure holds
-                // when Copy is pressed.
+                // syncState is captured by the diagnostics closure and is never reassigned, so the
+                // "Auxiliar elevado" line reports the value it holds when Copy is pressed.
                 string syncState = "";
-                Func<string> syncProbe = () => syncState;
                 captureDiagnostics = () =>
                     string.Concat(capture.Diagnostics,
-                        Environment.NewLine, "Auxiliar elevado: ", syncProbe());
+                        Environment.NewLine, "Auxiliar elevado: ", syncState);
             }
             var monitor = new GameMonitor(TargetSource, VerifyTarget, benchmarkRecorder);
             monitor.Capture = capture;

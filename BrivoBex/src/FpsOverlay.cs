@@ -31,8 +31,8 @@ namespace BrivoBex
         /// </summary>
         private const int WmMouseActivate = 0x21;
         private const int MouseActivateNoActivate = 3;
-        private const uint SwpNoSize = 0x1;
-        private const uint SwpNoActivate = 0x10;
+        internal const uint SwpNoSize = 0x1;
+        internal const uint SwpNoActivate = 0x10;
         private static readonly Color Accent = Color.FromRgb(103, 232, 197);
         private static readonly Color Warm = Color.FromRgb(255, 210, 154);
         private static readonly Color Cool = Color.FromRgb(174, 162, 255);

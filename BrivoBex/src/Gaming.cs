@@ -68,7 +68,7 @@ sealed class GameAlertDisplay : IGameAlertDisplay {
    var source = HwndSource.FromHwnd(handle); double factor = source != null && source.CompositionTarget != null ? source.CompositionTarget.TransformToDevice.M11 : 1;
    // The value -1 places the window topmost. The flags keep its size and leave activation
    // unchanged.
-   DesktopWindows.SetWindowPos(handle, new IntPtr(-1), r.Right - (int)(350 * factor), r.Top + (int)(100 * factor), 0, 0, 0x0001 | 0x0010);
+   DesktopWindows.SetWindowPos(handle, new IntPtr(-1), r.Right - (int)(350 * factor), r.Top + (int)(100 * factor), 0, 0, FpsOverlay.SwpNoSize | FpsOverlay.SwpNoActivate);
   }
   // Restarting the timer gives each new alert a full 6 seconds on screen.
   timer.Stop(); timer.Start();
