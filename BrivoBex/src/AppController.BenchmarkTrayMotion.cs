@@ -154,10 +154,10 @@ namespace BrivoBex {
         if (preferences != null && !preferences.Animations) return false;
         // A test or caller override replaces the automatic check. It still cannot bypass the
         // user's Animations switch above.
-        bool? stub = MotionOverride;
+        bool? forced = MotionOverride;
         // Motion is on only while the window is shown, not during a UI fill, and when Windows
         // client-area animation is enabled.
-        return stub.HasValue ? stub.Value : !renderingUi && Window.IsVisible && System.Windows.SystemParameters.ClientAreaAnimation;
+        return forced.HasValue ? forced.Value : !renderingUi && Window.IsVisible && System.Windows.SystemParameters.ClientAreaAnimation;
       }
     }
 

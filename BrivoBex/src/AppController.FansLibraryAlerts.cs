@@ -30,7 +30,7 @@ namespace BrivoBex
                 var empty = new TextBlock
                 {
                     Text = "Nenhuma ventoinha reportada pela placa de vídeo.",
-                    Foreground = (Brush)Brush("#A192C4"), FontSize = 12
+                    Foreground = Brush("#A192C4"), FontSize = 12
                 };
                 panel.Children.Add(empty);
                 return;
@@ -42,12 +42,12 @@ namespace BrivoBex
                 content.Children.Add(Eyebrow(fans[i].Name.ToUpperInvariant(), color));
                 var value = Metric("—", 32, "#F4F0FD"); value.Margin = new Thickness(0, 10, 0, 0);
                 content.Children.Add(value); fanValues.Add(value);
-                content.Children.Add(new TextBlock { Text = "RPM", Foreground = (Brush)Brush("#7A6BA0"), FontSize = 10, Margin = new Thickness(0, 2, 0, 8) });
-                var duty = new TextBlock { Text = "sem leitura", Foreground = (Brush)Brush("#AA9BCA"), FontSize = 10, TextWrapping = TextWrapping.Wrap };
+                content.Children.Add(new TextBlock { Text = "RPM", Foreground = Brush("#7A6BA0"), FontSize = 10, Margin = new Thickness(0, 2, 0, 8) });
+                var duty = new TextBlock { Text = "sem leitura", Foreground = Brush("#AA9BCA"), FontSize = 10, TextWrapping = TextWrapping.Wrap };
                 content.Children.Add(duty); fanDuties.Add(duty);
                 panel.Children.Add(new Border
                 {
-                    Child = content, Background = (Brush)Brush("#1B1233"), BorderBrush = (Brush)Brush("#312254"),
+                    Child = content, Background = Brush("#1B1233"), BorderBrush = Brush("#312254"),
                     BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(14), Padding = new Thickness(18),
                     Margin = new Thickness(i == 0 ? 0 : 5, 0, i == fans.Count - 1 ? 0 : 5, 0)
                 });
@@ -65,7 +65,7 @@ namespace BrivoBex
             // reading; a peak of 2400 RPM gives a top of 2760.
             var maximum = 2000.0; foreach(var point in fanPoints) foreach(var rpm in point.Rpm) if(rpm.HasValue) maximum = Math.Max(maximum, rpm.Value * 1.15);
             SetText("FanChartTop", maximum.ToString("N0") + " RPM");
-            for(var step = 0; step <= 3; step++) canvas.Children.Add(new Line { X1 = 0, X2 = width, Y1 = height * step / 3, Y2 = height * step / 3, Stroke = (Brush)Brush("#342559"), StrokeThickness = 1 });
+            for(var step = 0; step <= 3; step++) canvas.Children.Add(new Line { X1 = 0, X2 = width, Y1 = height * step / 3, Y2 = height * step / 3, Stroke = Brush("#342559"), StrokeThickness = 1 });
             if(!hasHistory) return;
             var end = fanPoints[fanPoints.Count - 1].When;
             // Readings may list different numbers of fans, so each line runs to the largest count
@@ -82,7 +82,7 @@ namespace BrivoBex
                     // missing samples show as a break rather than a straight line across the gap.
                     if(line == null || (point.When - previousTime).TotalSeconds > 3)
                     {
-                        line = new Polyline { Stroke = (Brush)Brush(FanColors[index % FanColors.Length]), StrokeThickness = 2.2, StrokeLineJoin = System.Windows.Media.PenLineJoin.Round };
+                        line = new Polyline { Stroke = Brush(FanColors[index % FanColors.Length]), StrokeThickness = 2.2, StrokeLineJoin = System.Windows.Media.PenLineJoin.Round };
                         canvas.Children.Add(line);
                     }
                     // X places the newest point at the right edge and points 60 seconds older at
@@ -154,7 +154,7 @@ namespace BrivoBex
             this.Control<StackPanel>("GameLibraryView").Visibility = Visibility.Collapsed; var content = this.Control<StackPanel>("GameDetailContent"); content.Children.Clear(); this.Control<StackPanel>("GameDetailView").Visibility = Visibility.Visible;
             var title = new TextBlock { Text = game.Name, FontFamily = Face("Display"), FontSize = 28, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 8, 0, 10) };
             content.Children.Add(title);
-            content.Children.Add(new TextBlock { Text = game.Source + " · " + (game.Favorite ? "Favorito" : "Na sua biblioteca"), Foreground = (Brush)Brush("#B489FF"), Margin = new Thickness(0, 0, 0, 18) });
+            content.Children.Add(new TextBlock { Text = game.Source + " · " + (game.Favorite ? "Favorito" : "Na sua biblioteca"), Foreground = Brush("#B489FF"), Margin = new Thickness(0, 0, 0, 18) });
             var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 18) };
             var launch = game.LaunchTarget();
             if(launch != null){var play = new Button { Content = "Jogar", Margin = new Thickness(0, 0, 8, 0) }; play.Click += delegate{LaunchGame(game.Name, launch);}; actions.Children.Add(play);}
@@ -163,7 +163,7 @@ namespace BrivoBex
             DetailCard(content, "PERFIL DO GAME ON", game.Enabled ? "Alto desempenho, quando disponível · prioridade acima do normal, quando permitida.\n" + (gameLibrary.Enabled ? "Game On ativado." : "Game On desativado no momento.") + " Os ajustes são restaurados ao terminar." : "Este jogo está desmarcado para ajustes automáticos.");
             DetailCard(content, "LOCAL DA INSTALAÇÃO", game.Location);
             content.Children.Add(new TextBlock { Text = "Histórico e benchmarks", FontFamily = Face("Display"), FontWeight = FontWeights.Bold, FontSize = 21, Margin = new Thickness(0, 12, 0, 8) });
-            content.Children.Add(new TextBlock { Text = "Sessões acompanhadas com Game On ativo e benchmarks gravados em Jogos. Até 300 registros locais no total.", Foreground = (Brush)Brush("#AA9BCA"), FontSize = 11, Margin = new Thickness(0, 0, 0, 16) });
+            content.Children.Add(new TextBlock { Text = "Sessões acompanhadas com Game On ativo e benchmarks gravados em Jogos. Até 300 registros locais no total.", Foreground = Brush("#AA9BCA"), FontSize = 11, Margin = new Thickness(0, 0, 0, 16) });
             var records = libraryJournal.Records.Where(r => r.GameId == game.Id).ToList();
             if(records.Count == 0)DetailCard(content, "SUA PRÓXIMA PARTIDA COMEÇA AQUI", libraryJournal.Note ?? "Abra o jogo com Game On ativo ou grave um benchmark na aba Jogos para criar o primeiro registro.");
             foreach(var record in records.Take(40))DetailCard(content, record.Kind.ToUpperInvariant() + " · " + record.Started.ToLocalTime().ToString("dd/MM/yyyy HH:mm"), record.Open ? "Acompanhamento em andamento." : record.Detail);
@@ -172,7 +172,7 @@ namespace BrivoBex
 
         private void DetailCard(StackPanel host, string caption, string body)
         {
-            var content = new StackPanel(); content.Children.Add(Eyebrow(caption, "#B489FF")); content.Children.Add(new TextBlock { Text = body ?? "—", FontSize = 13, TextWrapping = TextWrapping.Wrap, Foreground = (Brush)Brush("#BFACF0"), Margin = new Thickness(0, 10, 0, 0), LineHeight = 21 });
+            var content = new StackPanel(); content.Children.Add(Eyebrow(caption, "#B489FF")); content.Children.Add(new TextBlock { Text = body ?? "—", FontSize = 13, TextWrapping = TextWrapping.Wrap, Foreground = Brush("#BFACF0"), Margin = new Thickness(0, 10, 0, 0), LineHeight = 21 });
             host.Children.Add(new Border { Style = (Style)Window.Resources["Card"], Child = content, Margin = new Thickness(0, 0, 0, 12) });
         }
 

@@ -45,9 +45,7 @@ namespace BrivoBex
                     // The old plan is kept so the power display only refreshes when the tick
                     // changed it.
                     var lastPower = gameOnReport.Power;
-                    var next = await Task.Run(() => gameOnEngine.Tick(gameLibraryEnabled, configuredGames));
-
-                    gameOnReport = next;
+                    gameOnReport = await Task.Run(() => gameOnEngine.Tick(gameLibraryEnabled, configuredGames));
                     if (lastPower != gameOnReport.Power)
                     {
                         RefreshPower();

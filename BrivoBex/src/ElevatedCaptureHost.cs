@@ -123,14 +123,14 @@ namespace BrivoBex
             string name = "BrivoBex-" + Guid.NewGuid().ToString("N");
             var data = new NamedPipeServerStream(name, PipeDirection.In, 1, PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous);
-            var commands = new NamedPipeServerStream(name + "-cmd", PipeDirection.Out, 1, PipeTransmissionMode.Byte,
+            var control = new NamedPipeServerStream(name + "-cmd", PipeDirection.Out, 1, PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous);
             // The pipes are published under the lock so a concurrent Dispose can close them and
             // unblock Await.
             lock (gate)
             {
                 this.data = data;
-                this.control = commands;
+                this.control = control;
             }
 
             try
@@ -161,7 +161,7 @@ namespace BrivoBex
 
             // The helper must connect both pipes; data is awaited first, so the helper has to open
             // them in that order.
-            if (!Await(data) || !Await(commands))
+            if (!Await(data) || !Await(control))
             {
                 failures++;
                 Release();
@@ -174,7 +174,7 @@ namespace BrivoBex
             failures = 0;
             Fault = null;
 
-            this.commands = new StreamWriter(commands, new UTF8Encoding(false)) { AutoFlush = true };
+            this.commands = new StreamWriter(control, new UTF8Encoding(false)) { AutoFlush = true };
             pump = new Thread(Pump) { IsBackground = true, Name = "DORRIREXFps" };
             pump.Start();
         }
